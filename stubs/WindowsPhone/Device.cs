@@ -127,11 +127,28 @@ namespace WindowsPhone
                 case "quit":
                     return Do(Close);
                 case "drag":
-                    return Do(() => Listener().RaiseDrag(Number(words[1]), Number(words[2])));
                 case "pinch":
-                    return Do(() => Listener().RaisePinch(Number(words[1])));
                 case "gesture":
-                    return Do(() => Listener().RaiseGesture(rest));
+                    GestureListener listener = Find<FrameworkElement>(frame.Page).Select(e => e.GestureListener).FirstOrDefault(l => l != null);
+                    if (listener == null)
+                    {
+                        return "this page takes no gestures";
+                    }
+                    return Do(() =>
+                    {
+                        if (verb == "drag")
+                        {
+                            listener.RaiseDrag(Number(words[1]), Number(words[2]));
+                        }
+                        else if (verb == "pinch")
+                        {
+                            listener.RaisePinch(Number(words[1]));
+                        }
+                        else
+                        {
+                            listener.RaiseGesture(rest);
+                        }
+                    });
                 case "network":
                     NetworkInterface.IsOn = rest == "on";
                     return Settle();
@@ -168,11 +185,6 @@ namespace WindowsPhone
         private static double Number(string text)
         {
             return double.Parse(text, CultureInfo.InvariantCulture);
-        }
-
-        private GestureListener Listener()
-        {
-            return Find<FrameworkElement>(frame.Page).Select(e => e.GestureListener).First(l => l != null);
         }
 
         private void Close()

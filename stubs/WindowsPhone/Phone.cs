@@ -91,6 +91,7 @@ namespace Microsoft.Phone.Controls
     public class PhoneApplicationFrame : ContentControl
     {
         private readonly Stack<PhoneApplicationPage> backStack = new Stack<PhoneApplicationPage>();
+        private readonly SynchronizationContext ui = SynchronizationContext.Current;
 
         public PhoneApplicationFrame()
         {
@@ -115,7 +116,7 @@ namespace Microsoft.Phone.Controls
 
         public bool Navigate(Uri source)
         {
-            SynchronizationContext.Current.Post(state => Open(source), null);
+            ui.Post(state => Open(source), null);
             return true;
         }
 
