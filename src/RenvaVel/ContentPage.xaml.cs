@@ -64,9 +64,9 @@ namespace RenvaVel
                 using (IsolatedStorageFile storeFile = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     // GetFileNames returns bare file names with no folder, which is why
-                    // SetSourceForImage puts path in front again. Pages are shown in the order
-                    // this call returns them.
-                    listFileNames = storeFile.GetFileNames(searchPattern);
+                    // SetSourceForImage puts path in front again. This call gives no fixed order,
+                    // so the names are sorted and pages are shown in name order.
+                    listFileNames = storeFile.GetFileNames(searchPattern).OrderBy(name => name, StringComparer.Ordinal).ToArray();
                 }
                 SetSourceForImage();
             }
