@@ -380,6 +380,7 @@ namespace RenvaVel
             try
             {
                 manga = App.ViewModel.LoadMangaDefault();
+                MangaListBox.ItemsSource = App.ViewModel.AllMangas;
             }
             catch (Exception ex)
             {
@@ -394,6 +395,7 @@ namespace RenvaVel
                 CheckBox chkDownload = (CheckBox)sender;
                 int intMangaId = Int32.Parse(chkDownload.Tag.ToString());
                 lstMangaId.Add(intMangaId);
+                App.ViewModel.UpdateIsAutoDownloadByMangaId(intMangaId, true);
             }
             catch (Exception ex)
             {
@@ -412,6 +414,7 @@ namespace RenvaVel
                 CheckBox chkDownload = (CheckBox)sender;
                 int intMangaId = Int32.Parse(chkDownload.Tag.ToString());
                 lstMangaId.Remove(intMangaId);
+                App.ViewModel.UpdateIsAutoDownloadByMangaId(intMangaId, false);
             }
             catch (Exception ex)
             {
@@ -493,7 +496,7 @@ namespace RenvaVel
             //Luu tru thong tin ChapterId, MangaFolderName, ChapterFolderName
             string strTag = chapter.ChapterId + "@" + manga.FolderName + "@" + strRelativeLink;
             // The download path is built from the tag, so WorkWithZipFile can find the zip again
-            // from the tag alone, under Shared/Transfers/{tag}.
+            // from the tag alone, under shared/transfers/{tag}.
             Uri requestUri = new Uri("shared/transfers/" + strTag, UriKind.RelativeOrAbsolute);
             transferRequest.DownloadLocation = requestUri;
 

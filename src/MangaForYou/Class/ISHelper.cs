@@ -45,7 +45,7 @@ namespace MangaForYou.Class
                         storeFile.CreateDirectory(string.Format("{0}/Resource", destPath));
                     }
 
-                    string sourcePath = string.Format("Shared/Transfers/{0}", requestTag);
+                    string sourcePath = string.Format("shared/transfers/{0}", requestTag);
                     //Bat dau giai nen
                     SharpGIS.UnZipper unzip = new SharpGIS.UnZipper(new IsolatedStorageFileStream(sourcePath, FileMode.Open, storeFile));
                     foreach (string fileName in unzip.FileNamesInZip)
