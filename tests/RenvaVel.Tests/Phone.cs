@@ -21,7 +21,8 @@ namespace RenvaVel.Tests
     internal static class Phone
     {
         public const string Db = "Data Source=isostore:Shared/Database/MangaForYou.sdf";
-        private static int serverPort;
+
+        public static int ServerPort { get; private set; }
 
         public static App App
         {
@@ -39,7 +40,7 @@ namespace RenvaVel.Tests
         public static Device Start(Action<MangaForYouViewModel> setup = null)
         {
             Serve();
-            UseProxy(serverPort);
+            UseProxy(ServerPort);
             foreach (BackgroundTransferRequest request in BackgroundTransferService.Requests)
             {
                 BackgroundTransferService.Remove(request);
@@ -52,7 +53,9 @@ namespace RenvaVel.Tests
                 {
                     output.Write(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Database/MangaForYou.sdf")));
                 }
-                setup(new MangaForYouViewModel(Db));
+                MangaForYouViewModel viewModel = new MangaForYouViewModel(Db);
+                setup(viewModel);
+                viewModel.SaveChangesToDB();
             }
             return Launch();
         }
@@ -114,7 +117,7 @@ namespace RenvaVel.Tests
 
         private static void Serve()
         {
-            if (serverPort != 0)
+            if (ServerPort != 0)
             {
                 return;
             }
@@ -123,8 +126,8 @@ namespace RenvaVel.Tests
             {
                 root = Path.GetDirectoryName(root.TrimEnd('/'));
             }
-            serverPort = FreePort();
-            Process server = Process.Start(new ProcessStartInfo("python3", "stubs/content-server.py " + serverPort)
+            ServerPort = FreePort();
+            Process server = Process.Start(new ProcessStartInfo("python3", "stubs/content-server.py " + ServerPort)
             {
                 WorkingDirectory = root,
                 RedirectStandardError = true
@@ -136,7 +139,7 @@ namespace RenvaVel.Tests
             {
                 try
                 {
-                    new TcpClient("127.0.0.1", serverPort).Dispose();
+                    new TcpClient("127.0.0.1", ServerPort).Dispose();
                     return;
                 }
                 catch (SocketException)
