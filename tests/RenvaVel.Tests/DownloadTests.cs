@@ -8,7 +8,7 @@ namespace RenvaVel.Tests
 {
     public class DownloadTests
     {
-        private static Device StartWithFeed()
+        internal static Device StartWithFeed()
         {
             Device device = Phone.Start();
             device.Run("tap imgDownloadIcon");
