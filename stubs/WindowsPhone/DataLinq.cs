@@ -29,7 +29,7 @@ namespace System.Data.Linq
 {
     using System.Data.Linq.Mapping;
 
-    public class DataContext : IDisposable
+    public class DataContext
     {
         private readonly string path;
         private readonly List<ITable> tables = new List<ITable>();
@@ -82,10 +82,6 @@ namespace System.Data.Linq
                     root.Save(output);
                 }
             }
-        }
-
-        public void Dispose()
-        {
         }
     }
 

@@ -14,18 +14,11 @@ namespace System.Windows.Navigation
 {
     public class NavigationEventArgs : EventArgs
     {
-        public Uri Uri { get; internal set; }
-
-        public object Content { get; internal set; }
     }
 
     public class NavigationFailedEventArgs : EventArgs
     {
-        public Uri Uri { get; internal set; }
-
         public Exception Exception { get; internal set; }
-
-        public bool Handled { get; set; }
     }
 
     public sealed class NavigationContext
@@ -130,7 +123,7 @@ namespace Microsoft.Phone.Controls
             {
                 if (NavigationFailed != null)
                 {
-                    NavigationFailed(this, new NavigationFailedEventArgs { Uri = source, Exception = new InvalidOperationException("No page " + source) });
+                    NavigationFailed(this, new NavigationFailedEventArgs { Exception = new InvalidOperationException("No page " + source) });
                 }
                 return;
             }
@@ -144,23 +137,23 @@ namespace Microsoft.Phone.Controls
             };
             if (Page != null)
             {
-                Page.NavigatedFrom(new NavigationEventArgs { Uri = source, Content = page });
+                Page.NavigatedFrom(new NavigationEventArgs());
                 backStack.Push(Page);
             }
-            Show(page, source);
+            Show(page);
         }
 
         internal void GoBack()
         {
             PhoneApplicationPage previous = backStack.Pop();
-            Page.NavigatedFrom(new NavigationEventArgs { Content = previous });
-            Show(previous, null);
+            Page.NavigatedFrom(new NavigationEventArgs());
+            Show(previous);
         }
 
-        private void Show(PhoneApplicationPage page, Uri source)
+        private void Show(PhoneApplicationPage page)
         {
             Content = page;
-            NavigationEventArgs args = new NavigationEventArgs { Uri = source, Content = page };
+            NavigationEventArgs args = new NavigationEventArgs();
             page.NavigatedTo(args);
             if (Navigated != null)
             {

@@ -7,11 +7,6 @@ namespace Microsoft.Phone.Controls
 {
     public static class GestureService
     {
-        public static GestureListener GetGestureListener(DependencyObject obj)
-        {
-            return ((FrameworkElement)obj).GestureListener;
-        }
-
         public static void SetGestureListener(DependencyObject obj, GestureListener value)
         {
             ((FrameworkElement)obj).GestureListener = value;

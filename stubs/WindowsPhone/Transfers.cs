@@ -35,7 +35,6 @@ namespace Microsoft.Phone.BackgroundTransfer
     {
         None,
         Transferring,
-        Waiting,
         WaitingForWiFi,
         WaitingForExternalPower,
         WaitingForExternalPowerDueToBatterySaverMode,
@@ -47,8 +46,6 @@ namespace Microsoft.Phone.BackgroundTransfer
     public enum TransferPreferences
     {
         None,
-        AllowCellular,
-        AllowBattery,
         AllowCellularAndBattery
     }
 

@@ -189,8 +189,6 @@ namespace System.Windows
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
         public Exception ExceptionObject { get; internal set; }
-
-        public bool Handled { get; set; }
     }
 
     public class Application
@@ -243,7 +241,6 @@ namespace System.Windows
 
     public enum MessageBoxResult
     {
-        None,
         OK,
         Cancel
     }
