@@ -154,12 +154,17 @@ namespace WindowsPhone
                     return Settle();
                 case "wait":
                     DateTime until = DateTime.Now.AddSeconds(Number(rest));
-                    string screen = Settle();
-                    while (Volatile.Read(ref operations) > 0 && DateTime.Now < until && dialog == null)
+                    string screen;
+                    do
                     {
-                        Thread.Sleep(50);
+                        while (Volatile.Read(ref operations) > 0 && DateTime.Now < until)
+                        {
+                            Thread.Sleep(50);
+                        }
+                        // What a finished operation posted runs before the screen is taken.
                         screen = Settle();
                     }
+                    while (Volatile.Read(ref operations) > 0 && DateTime.Now < until && dialog == null);
                     return screen;
                 default:
                     return "commands: tap N|NAME, back, drag DX DY, pinch RATIO, gesture tap|doubletap|hold, network on|off, wait SECONDS, quit";
@@ -209,10 +214,12 @@ namespace WindowsPhone
             while (true)
             {
                 string screen = null;
+                bool abandoned = false;
                 ManualResetEventSlim done = new ManualResetEventSlim();
                 queue.Add(() =>
                 {
-                    if (queue.Count == 0)
+                    // Left behind by a dialog, it must not take the screen's messages.
+                    if (!abandoned && queue.Count == 0)
                     {
                         screen = Render();
                     }
@@ -221,6 +228,7 @@ namespace WindowsPhone
                 WaitHandle.WaitAny(new[] { done.WaitHandle, dialogShown.WaitHandle });
                 if (!done.IsSet)
                 {
+                    abandoned = true;
                     return Render();
                 }
                 if (screen != null)

@@ -60,11 +60,11 @@ namespace RenvaVel.Tests
             device.Run("tap tải về");
             device.Run("tap 3");
             Assert.Contains("? Bạn có muốn tự động tải tất cả các nội dung?", device.Run("tap 2"));
-            device.Run("ok");
+            string started = device.Run("ok");
             string screen = device.Run("wait 20");
 
-            Assert.Contains("[2 Tự động tải]", screen);
-            Assert.Contains("! Đã tải tất cả nội dung.", screen);
+            Assert.Contains("[2 Tự động tải]\n", screen);
+            Assert.Contains("! Đã tải tất cả nội dung.", started + screen);
             Assert.Contains("Không có nội dung đang tải.", screen);
             Assert.False(Phone.App.isAutoDownload);
             App.ViewModel.LoadAllChapters();

@@ -36,14 +36,12 @@ namespace RenvaVel.Tests
         public void FeedErrorsShowAndASecondTapTriesAgain()
         {
             Device device = Phone.Start(vm => vm.GetMangaById(1).DataLinkDownload = "http://files.example/manga/nofolder.xml");
-            device.Run("tap imgDownloadIcon");
-            Assert.Contains("! Sequence contains no elements", device.Run("wait 10"));
+            Assert.Contains("! Sequence contains no elements", device.Run("tap imgDownloadIcon") + device.Run("wait 10"));
             Assert.Null(App.ViewModel.GetChapterByChapterFileName("A_001"));
 
             device = Phone.Start();
             Phone.UseProxy(Phone.FreePort());
-            device.Run("tap imgDownloadIcon");
-            string screen = device.Run("wait 10");
+            string screen = device.Run("tap imgDownloadIcon") + device.Run("wait 10");
             Assert.Contains("\n! ", screen);
             Assert.Contains("Chưa có dữ liệu", screen);
             Phone.UseProxy(Phone.ServerPort);
