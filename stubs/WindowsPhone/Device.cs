@@ -153,19 +153,7 @@ namespace WindowsPhone
                     NetworkInterface.IsOn = rest == "on";
                     return Settle();
                 case "wait":
-                    DateTime until = DateTime.Now.AddSeconds(Number(rest));
-                    string screen;
-                    do
-                    {
-                        while (Volatile.Read(ref operations) > 0 && DateTime.Now < until)
-                        {
-                            Thread.Sleep(50);
-                        }
-                        // What a finished operation posted runs before the screen is taken.
-                        screen = Settle();
-                    }
-                    while (Volatile.Read(ref operations) > 0 && DateTime.Now < until && dialog == null);
-                    return screen;
+                    return Settle(DateTime.Now.AddSeconds(Number(rest)));
                 default:
                     return "commands: tap N|NAME, back, drag DX DY, pinch RATIO, gesture tap|doubletap|hold, network on|off, wait SECONDS, quit";
             }
@@ -206,10 +194,10 @@ namespace WindowsPhone
         }
 
         /// <summary>
-        /// Waits until the UI thread has nothing left to do, or shows a dialog, and gives the
-        /// screen then.
+        /// Waits until the UI thread has nothing left to do (and, until the given time, no
+        /// background operation is running), or shows a dialog, and gives the screen then.
         /// </summary>
-        private string Settle()
+        private string Settle(DateTime until = default(DateTime))
         {
             while (true)
             {
@@ -219,7 +207,7 @@ namespace WindowsPhone
                 queue.Add(() =>
                 {
                     // Left behind by a dialog, it must not take the screen's messages.
-                    if (!abandoned && queue.Count == 0)
+                    if (!abandoned && queue.Count == 0 && (Volatile.Read(ref operations) == 0 || DateTime.Now >= until))
                     {
                         screen = Render();
                     }
@@ -235,6 +223,7 @@ namespace WindowsPhone
                 {
                     return screen;
                 }
+                Thread.Sleep(10);
             }
         }
 
