@@ -2,11 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.IO.IsolatedStorage;
-using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Text.RegularExpressions;
 using System.Threading;
 using DBViewModel.ViewModel;
 using Microsoft.Phone.BackgroundTransfer;
@@ -104,15 +102,6 @@ namespace RenvaVel.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
-        }
-
-        /// <summary>
-        /// The number of the tappable labelled label on the first line of screen holding text.
-        /// </summary>
-        public static string Tap(string screen, string text, string label)
-        {
-            string line = screen.Split('\n').First(l => l.Contains(text));
-            return "tap " + Regex.Match(line, @"\[(\d+) " + Regex.Escape(label)).Groups[1].Value;
         }
 
         private static void Serve()
