@@ -104,6 +104,23 @@ namespace WindowsPhone
                 answered.Release();
                 return Settle();
             }
+            try
+            {
+                return Command(verb, rest, words);
+            }
+            catch (FormatException)
+            {
+                // A number the person typed is missing or not a number.
+                return Usage;
+            }
+            catch (IndexOutOfRangeException)
+            {
+                return Usage;
+            }
+        }
+
+        private string Command(string verb, string rest, string[] words)
+        {
             switch (verb)
             {
                 case "tap":
@@ -134,15 +151,22 @@ namespace WindowsPhone
                     {
                         return "this page takes no gestures";
                     }
+                    // Read here, on the input side, so a mistyped number is not the app's exception.
+                    double first = verb == "gesture" ? 0 : Number(words[1]);
+                    double second = verb == "drag" ? Number(words[2]) : 0;
+                    if (verb == "gesture" && !new[] { "tap", "doubletap", "hold" }.Contains(rest))
+                    {
+                        return Usage;
+                    }
                     return Do(() =>
                     {
                         if (verb == "drag")
                         {
-                            listener.RaiseDrag(Number(words[1]), Number(words[2]));
+                            listener.RaiseDrag(first, second);
                         }
                         else if (verb == "pinch")
                         {
-                            listener.RaisePinch(Number(words[1]));
+                            listener.RaisePinch(first);
                         }
                         else
                         {
@@ -155,9 +179,11 @@ namespace WindowsPhone
                 case "wait":
                     return Settle(DateTime.Now.AddSeconds(Number(rest)));
                 default:
-                    return "commands: tap N|NAME, back, drag DX DY, pinch RATIO, gesture tap|doubletap|hold, network on|off, wait SECONDS, quit";
+                    return Usage;
             }
         }
+
+        private const string Usage = "commands: tap N|NAME, back, drag DX DY, pinch RATIO, gesture tap|doubletap|hold, network on|off, wait SECONDS, quit";
 
         internal MessageBoxResult ShowMessage(string text, bool okCancel)
         {

@@ -63,12 +63,8 @@ namespace Microsoft.Phone.Controls
 
         internal void RaiseGesture(string kind)
         {
-            EventHandler<GestureEventArgs> handler = kind == "tap" ? Tap : kind == "doubletap" ? DoubleTap : kind == "hold" ? Hold : null;
-            if (handler == null)
-            {
-                throw new ArgumentException("gesture tap|doubletap|hold");
-            }
-            handler(this, new GestureEventArgs());
+            EventHandler<GestureEventArgs> handler = kind == "tap" ? Tap : kind == "doubletap" ? DoubleTap : Hold;
+            handler?.Invoke(this, new GestureEventArgs());
         }
 
         internal void RaiseDrag(double horizontal, double vertical)
