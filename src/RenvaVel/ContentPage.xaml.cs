@@ -41,8 +41,9 @@ namespace RenvaVel
             try
             {
                 // curIndex and chapterId are both parsed inside one try, so if either is missing
-                // or not a number, the page resets the index to 0 and leaves for MainPage.
-                this.index = Int32.Parse(dicVariable["curIndex"]);
+                // or not a number, the page resets the index to 0 and leaves for MainPage. Coming
+                // back to this page keeps the page being read.
+                this.index = args.NavigationMode == System.Windows.Navigation.NavigationMode.Back ? this.index : Int32.Parse(dicVariable["curIndex"]);
                 this.chapterId = Int32.Parse(dicVariable["chapterId"]);
             }
             catch

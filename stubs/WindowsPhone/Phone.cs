@@ -12,8 +12,15 @@ using Microsoft.Phone.Shell;
 
 namespace System.Windows.Navigation
 {
+    public enum NavigationMode
+    {
+        New,
+        Back
+    }
+
     public class NavigationEventArgs : EventArgs
     {
+        public NavigationMode NavigationMode { get; internal set; }
     }
 
     public class NavigationFailedEventArgs : EventArgs
@@ -146,14 +153,14 @@ namespace Microsoft.Phone.Controls
         internal void GoBack()
         {
             PhoneApplicationPage previous = backStack.Pop();
-            Page.NavigatedFrom(new NavigationEventArgs());
-            Show(previous);
+            Page.NavigatedFrom(new NavigationEventArgs { NavigationMode = NavigationMode.Back });
+            Show(previous, NavigationMode.Back);
         }
 
-        private void Show(PhoneApplicationPage page)
+        private void Show(PhoneApplicationPage page, NavigationMode mode = NavigationMode.New)
         {
             Content = page;
-            NavigationEventArgs args = new NavigationEventArgs();
+            NavigationEventArgs args = new NavigationEventArgs { NavigationMode = mode };
             page.NavigatedTo(args);
             if (Navigated != null)
             {

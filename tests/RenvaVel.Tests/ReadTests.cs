@@ -19,6 +19,8 @@ namespace RenvaVel.Tests
             Assert.Contains("<image 40 bytes>", device.Run("drag -100 0"));
             Assert.Contains("<image 40 bytes>", device.Run("drag -100 0"));
             Assert.Contains("<image 30 bytes>", device.Run("drag 100 0"));
+            device.Run("tap about");
+            Assert.Contains("<image 30 bytes>", device.Run("back"));
 
             Assert.Contains("<image 30 bytes> scale 2 move 0,0", device.Run("pinch 2"));
             Assert.Contains("<image 30 bytes> scale 2 move 30,10", device.Run("drag 30 10"));
