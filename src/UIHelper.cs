@@ -46,6 +46,11 @@ public class UIHelper
                 else
                 {
                     GetChildByName<T>(child, name, ref control);
+                    // Stop once a child further down was found, so a later one does not replace it.
+                    if (control != null)
+                    {
+                        return;
+                    }
                 }
             }
         }

@@ -102,8 +102,8 @@ namespace RenvaVel
                 //get pictures database from xap file
                 using (Stream input = GetResourceStream(new Uri("Database/MangaForYou.sdf", UriKind.Relative)).Stream)
                 {
-                    //if Shared/Database folder does not exist, create it and save db
-                    if (!isfStore.DirectoryExists("/Shared/Database"))
+                    //if the db file does not exist, create Shared/Database folder and save db
+                    if (!isfStore.FileExists("Shared/Database/MangaForYou.sdf"))
                     {
                         isfStore.CreateDirectory("/Shared/Database");
                         //Save DB to IsolatedStorage

@@ -47,7 +47,8 @@ namespace MangaForYou.Class
 
                     string sourcePath = string.Format("shared/transfers/{0}", requestTag);
                     //Bat dau giai nen
-                    SharpGIS.UnZipper unzip = new SharpGIS.UnZipper(new IsolatedStorageFileStream(sourcePath, FileMode.Open, storeFile));
+                    IsolatedStorageFileStream zipFileStream = new IsolatedStorageFileStream(sourcePath, FileMode.Open, storeFile);
+                    SharpGIS.UnZipper unzip = new SharpGIS.UnZipper(zipFileStream);
                     foreach (string fileName in unzip.FileNamesInZip)
                     {
                         try
@@ -98,7 +99,14 @@ namespace MangaForYou.Class
                                     // throw OutOfMemoryException, which is reported to the user.
                                     // Other failures skip the entry silently.
                                     byte[] fileData = new byte[fileStream.Length];
-                                    fileStream.Read(fileData, 0, fileData.Length);
+                                    // Read may return fewer bytes than asked, so it is called
+                                    // until the entry ends.
+                                    int offset = 0;
+                                    int bytesRead;
+                                    while (offset < fileData.Length && (bytesRead = fileStream.Read(fileData, offset, fileData.Length - offset)) > 0)
+                                    {
+                                        offset += bytesRead;
+                                    }
                                     imageFileStream.Write(fileData, 0, fileData.Length);
                                     imageFileStream.Flush();
                                     imageFileStream.Close();
@@ -118,6 +126,7 @@ namespace MangaForYou.Class
                     }
 
                     //Dispose
+                    zipFileStream.Dispose();
                     storeFile.Dispose();
                 }
             }
@@ -186,13 +195,19 @@ public class FindingExistingFilesAndDirectories
     public static List<string> GetAllFiles(string pattern, IsolatedStorageFile storeFile)
     {
         string filter = Path.GetFileName(pattern);
+        // Every subfolder is searched, whatever the file filter, and the names GetAllDirectories
+        // gives are under the pattern's folder.
+        string folder = Path.GetDirectoryName(pattern);
+
+        if (folder != "")
+            folder += "/";
 
         List<string> files = new List<string>(storeFile.GetFileNames(pattern));
 
-        List<string> directories = GetAllDirectories(pattern, storeFile);
+        List<string> directories = GetAllDirectories(folder + "*", storeFile);
 
         foreach (string dir in directories)
-            foreach (string file in storeFile.GetFileNames(dir + "/" + filter))
+            foreach (string file in storeFile.GetFileNames(folder + dir + "/" + filter))
                 files.Add(dir + "/" + file);
 
         return files;
