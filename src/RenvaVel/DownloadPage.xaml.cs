@@ -80,6 +80,8 @@ namespace RenvaVel
             }
             else
             {
+                // Loaded comes after this, so manga is loaded here for a chain that goes on below.
+                manga = App.ViewModel.LoadMangaDefault();
                 UpdateRequestsList();
 
                 foreach (var item in BackgroundTransferService.Requests)
@@ -171,12 +173,14 @@ namespace RenvaVel
                         if (((App)Application.Current).isAutoDownload)
                         {
                             // The next chapter in the chain is only queued from this Completed
-                            // branch. A failed transfer, a cancel, or no network ends the chain,
-                            // or leaves it waiting until the next completion.
+                            // branch. A failed transfer, a cancel, or no network ends the chain and
+                            // the automatic download mode.
                             NetworkInterfaceType type = NetworkInterface.NetworkInterfaceType;
                             if (type == NetworkInterfaceType.None)
                             {
                                 MessageBox.Show("Bạn không có kết nối internet. Vui lòng thử lại.");
+                                ((App)Application.Current).isAutoDownload = false;
+                                btnAction.IsEnabled = true;
                             }
                             else
                             {
@@ -206,12 +210,19 @@ namespace RenvaVel
                     }
                     else if (transfer.StatusCode == 0)
                     {
+                        // The connection failed. It is handled like an error status.
+                        DownloadError(transfer);
+                        ((App)Application.Current).isAutoDownload = false;
+                        btnAction.IsEnabled = true;
                     }
                     else
                     {
                         // Remove the transfer request in order to make room in the
-                        // queue for more transfers
-                        RemoveTransferRequest(transfer.RequestId);
+                        // queue for more transfers, put the chapter back to "need to download"
+                        // and end an automatic download.
+                        DownloadError(transfer);
+                        ((App)Application.Current).isAutoDownload = false;
+                        btnAction.IsEnabled = true;
                     }
                     break;
                 case TransferStatus.Paused:

@@ -76,6 +76,8 @@ namespace RenvaVel
                 {
                     this.txtIsCompleted.Text = "Trạng thái: Hoàn thành.";
                 }
+                // Downloads still queued from an earlier visit or run are picked up again.
+                InitialTransferStatusCheck();
             }
             catch (OutOfMemoryException memory)
             {
@@ -195,18 +197,19 @@ namespace RenvaVel
 
 
                         // Both successful and failed completions remove the request, which frees
-                        // one of the three download slots counted in downloadChapter.
+                        // one of the three download slots counted in downloadChapter. A failed one
+                        // also puts the chapter back to "need to download".
                         RemoveTransferRequest(transfer.RequestId);
                         RemoveDownloadActionFromList(transfer.RequestId);
                     }
                     else if (transfer.StatusCode == 0)
                     {
-                        // cancelled cases.
-                        return;
+                        // The connection failed. A cancelled request raises no event.
+                        DownloadError(transfer, i);
                     }
                     else
                     {
-                        RemoveTransferRequest(transfer.RequestId);
+                        DownloadError(transfer, i);
                     }
                     break;
 
@@ -560,10 +563,13 @@ namespace RenvaVel
             if (result == MessageBoxResult.OK)
             {
                 //try to cancel all background transfer request.
+                // DownloadError removes each one and puts its chapter back to "need to download",
+                // and an automatic download in progress ends with them.
                 foreach (BackgroundTransferRequest request in BackgroundTransferService.Requests)
                 {
-                    BackgroundTransferService.Remove(request);
+                    DownloadError(request, 0);
                 }
+                ((App)(App.Current)).isAutoDownload = false;
 
                 // goto Homepage
                 string url = string.Format("/DirectoryPage.xaml");

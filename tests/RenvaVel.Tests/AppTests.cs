@@ -30,7 +30,10 @@ namespace RenvaVel.Tests
         public void NavigationBetweenPages()
         {
             Device device = Phone.StartWithPages(10, 20);
-            BackgroundTransferService.Add(new BackgroundTransferRequest(new Uri("http://files.example/manga/renvavel/A_002.zip")) { DownloadLocation = new Uri("shared/transfers/x", UriKind.Relative) });
+            Phone.UseProxy(Phone.SilentPort);
+            App.ViewModel.UpdateDownloadingById(1);
+            BackgroundTransferService.Add(new BackgroundTransferRequest(new Uri("http://files.example/manga/renvavel/A_001.zip")) { DownloadLocation = new Uri("shared/transfers/1@renvavel@A_001.zip", UriKind.Relative), Tag = "1@renvavel@A_001.zip" });
+            Phone.App.isAutoDownload = true;
 
             Assert.Contains("? All requests will be removed when you go back Home Page, do you really want to go?", device.Run("tap trang chủ"));
             Assert.StartsWith("== MainPage ==", device.Run("cancel"));
@@ -38,6 +41,8 @@ namespace RenvaVel.Tests
             device.Run("tap trang chủ");
             Assert.Equal("== DirectoryPage ==\ndanh mục\n- RenvaVel", device.Run("ok"));
             Assert.Empty(BackgroundTransferService.Requests);
+            Assert.Equal(0, App.ViewModel.GetChaptersById(1).IsDownloaded);
+            Assert.False(Phone.App.isAutoDownload);
             Assert.StartsWith("== MainPage ==", device.Run("back"));
 
             Assert.Contains("== DownloadPage ==\ntải về", device.Run("tap tải về"));

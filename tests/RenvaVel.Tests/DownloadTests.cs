@@ -82,19 +82,39 @@ namespace RenvaVel.Tests
             device.Run("ok");
             device.Run("wait 10");
             Assert.Empty(BackgroundTransferService.Requests);
-            Assert.Contains("! Logic was wrong", device.Run("tap 13"));
+            Assert.Equal(0, State("B_002"));
+            Assert.Contains("? Bạn có muốn tải nội dung này?", device.Run("tap 13"));
+            device.Run("cancel");
 
             Phone.UseProxy(Phone.FreePort());
+            device.Run("tap 1");
+            device.Run("ok");
+            device.Run("wait 10");
+            Assert.Empty(BackgroundTransferService.Requests);
+            Assert.Equal(0, State("A_001"));
+
+            Phone.UseProxy(Phone.SilentPort);
             foreach (string button in new[] { "tap 1", "tap 4", "tap 7" })
             {
                 device.Run(button);
                 device.Run("ok");
             }
-            device.Run("wait 10");
             device.Run("tap 10");
             Assert.Contains("! Chỉ có thể download cùng lúc 3 chapter. Vui lòng chờ.", device.Run("ok"));
             Assert.Equal(3, BackgroundTransferService.Requests.Count());
             Assert.Equal(0, State("B_001"));
+        }
+
+        [Fact]
+        public void StartPicksUpADownloadThatCompletedMeanwhile()
+        {
+            Device device = StartWithFeed();
+            Phone.Completed("A_001");
+            device.Run("quit");
+            Phone.Launch();
+            Assert.Equal(1, State("A_001"));
+            Assert.Empty(BackgroundTransferService.Requests);
+            Assert.Equal(3, Phone.Store.GetFileNames("Shared/Download/renvavel/A_001/Resource/*").Length);
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading;
+using DBDataContext.Model;
 using DBViewModel.ViewModel;
 using Microsoft.Phone.BackgroundTransfer;
 using WindowsPhone;
@@ -21,6 +22,24 @@ namespace RenvaVel.Tests
         public const string Db = "Data Source=isostore:Shared/Database/MangaForYou.sdf";
 
         public static int ServerPort { get; private set; }
+
+        private static TcpListener silent;
+
+        /// <summary>
+        /// A port that takes connections and never answers, so transfers through it keep running.
+        /// </summary>
+        public static int SilentPort
+        {
+            get
+            {
+                if (silent == null)
+                {
+                    silent = new TcpListener(IPAddress.Loopback, 0);
+                    silent.Start();
+                }
+                return ((IPEndPoint)silent.LocalEndpoint).Port;
+            }
+        }
 
         public static App App
         {
@@ -93,6 +112,24 @@ namespace RenvaVel.Tests
         {
             HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + port);
             WebRequest.DefaultWebProxy = HttpClient.DefaultProxy;
+        }
+
+        /// <summary>
+        /// A download of the chapter (marked downloading) that completed while no page listened to
+        /// it, as one left from an earlier visit or run.
+        /// </summary>
+        public static void Completed(string chapterFileName)
+        {
+            Chapter chapter = RenvaVel.App.ViewModel.GetChapterByChapterFileName(chapterFileName);
+            RenvaVel.App.ViewModel.UpdateDownloadingById(chapter.ChapterId);
+            string tag = chapter.ChapterId + "@renvavel@" + chapterFileName + ".zip";
+            BackgroundTransferRequest request = new BackgroundTransferRequest(new Uri(chapter.ChapterFileLink))
+            {
+                DownloadLocation = new Uri("shared/transfers/" + tag, UriKind.Relative),
+                Tag = tag
+            };
+            BackgroundTransferService.Add(request);
+            SpinWait.SpinUntil(() => request.TransferStatus == TransferStatus.Completed, 10000);
         }
 
         public static int FreePort()
