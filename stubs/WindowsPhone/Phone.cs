@@ -153,7 +153,7 @@ namespace Microsoft.Phone.Controls
         internal void GoBack()
         {
             PhoneApplicationPage previous = backStack.Pop();
-            Page.NavigatedFrom(new NavigationEventArgs { NavigationMode = NavigationMode.Back });
+            Page.NavigatedFrom(new NavigationEventArgs());
             Show(previous, NavigationMode.Back);
         }
 
