@@ -16,10 +16,10 @@ namespace DBViewModel.ViewModel
         private MangaForYouDataContext MangaForYouDB;
 
         //Khoi tao ham khoi tao voi bien connectionString
-        public MangaForYouViewModel(string toDoDBConnectionString)
+        public MangaForYouViewModel(string connectionString)
         {
             //Khoi tao MangaForYouDataContext moi voi bien connectionString
-            MangaForYouDB = new MangaForYouDataContext(toDoDBConnectionString);
+            MangaForYouDB = new MangaForYouDataContext(connectionString);
         }
 
         #region SaveChangesToDB
@@ -399,17 +399,17 @@ namespace DBViewModel.ViewModel
         /// </summary>
         public void InsertNewMangaIntoDatabase(string query, ref int countUpdatedMangas)
         {
-            string[] subJObject = query.Split('@');
+            string[] mangaFields = query.Split('@');
 
             Manga newManga = new Manga();
 
-            newManga.Name = subJObject[0];
-            newManga.IsCompleted = Boolean.Parse(subJObject[1]);
-            newManga.ImageName = subJObject[2];
-            newManga.Description = subJObject[3];
-            newManga.FolderName = subJObject[4];
-            newManga.IsAutoDownload = Boolean.Parse(subJObject[5]);
-            newManga.DataLinkDownload = subJObject[6];
+            newManga.Name = mangaFields[0];
+            newManga.IsCompleted = Boolean.Parse(mangaFields[1]);
+            newManga.ImageName = mangaFields[2];
+            newManga.Description = mangaFields[3];
+            newManga.FolderName = mangaFields[4];
+            newManga.IsAutoDownload = Boolean.Parse(mangaFields[5]);
+            newManga.DataLinkDownload = mangaFields[6];
 
             //Check nếu database chưa có Manga đó thì mới thêm mới
             List<Manga> sqlResult = MangaForYouDB.Mangas.Where(m => m.DataLinkDownload == newManga.DataLinkDownload).ToList();
