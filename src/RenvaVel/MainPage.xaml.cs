@@ -622,14 +622,14 @@ namespace RenvaVel
                 XDocument xdoc = XDocument.Parse(strXmlData);
                 // Each ChapterGroup gives a StartNumber, EndNumber and Prefix. The view model
                 // inserts the chapters for that range.
-                var chapters = xdoc.Descendants("Chapters").Descendants("ChapterGroup").Select(chapterGroup => chapterGroup).ToList();
+                var chapters = xdoc.Descendants("Chapters").Descendants("ChapterGroup").ToList();
                 // First() throws if the feed has no Setting/MangaFolderName element. The catch
                 // below then reports it and allows another tap.
-                XElement element1 = xdoc.Descendants("Setting").Descendants("MangaFolderName").Select(link => link).First();
-                string linkOfData = element1.Value;
+                XElement folderNameElement = xdoc.Descendants("Setting").Descendants("MangaFolderName").First();
+                string folderName = folderNameElement.Value;
 
                 // update new FolderName
-                App.ViewModel.UpdateMangaFolderName(manga.MangaId, linkOfData);
+                App.ViewModel.UpdateMangaFolderName(manga.MangaId, folderName);
 
                 int start;
                 int end;
@@ -643,7 +643,7 @@ namespace RenvaVel
                     start = int.Parse(chapter.Element("StartNumber").Value);
                     end = int.Parse(chapter.Element("EndNumber").Value);
                     prefix = chapter.Element("Prefix").Value;
-                    App.ViewModel.InsertChapters(manga, prefix, start, end, linkOfData);
+                    App.ViewModel.InsertChapters(manga, prefix, start, end, folderName);
                 }
                 // The list is reloaded so the bound AllChapters shows the inserted rows. On
                 // success isUpdating stays true, so later taps are ignored.

@@ -431,7 +431,7 @@ namespace DBViewModel.ViewModel
         /// <summary>
         /// Insert list of chapters
         /// </summary>
-        public void InsertChapters(Manga manga, string prefix, int startNum, int endNum, string strLinkDownload)
+        public void InsertChapters(Manga manga, string prefix, int startNum, int endNum, string strFolderName)
         {
             // D3 pads the number to three digits: prefix "A" with i = 7 gives file name "A_007"
             // and chapter name "A 007". Numbers of 1000 or more get four digits.
@@ -444,7 +444,7 @@ namespace DBViewModel.ViewModel
                 newChapter._mangaId = manga.MangaId;
                 //ES.Northwind_88_001
                 newChapter.ChapterFileName = prefix + "_" + i.ToString("D3");
-                newChapter.ChapterFileLink = string.Format("http://files.example/manga/{0}/{1}_{2}.zip", strLinkDownload, prefix, i.ToString("D3"));
+                newChapter.ChapterFileLink = string.Format("http://files.example/manga/{0}/{1}_{2}.zip", strFolderName, prefix, i.ToString("D3"));
                 //ES.Northwind 88 001
                 newChapter.ChapterName = prefix + " " + i.ToString("D3");
                 // A new chapter starts at page 0 with state 0, so it becomes a candidate for
