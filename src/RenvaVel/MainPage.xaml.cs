@@ -165,8 +165,6 @@ namespace RenvaVel
         // Update the UI based on the status of our requests.
         void ProcessTransfer(BackgroundTransferRequest transfer)
         {
-            int i = 0;
-
             switch (transfer.TransferStatus)
             {
                 case TransferStatus.Completed:
@@ -174,7 +172,7 @@ namespace RenvaVel
                     // transfer was successful
                     if (transfer.StatusCode == 200 || transfer.StatusCode == 206)
                     {
-                        string[] arrChapter = transfer.Tag.Split(Convert.ToChar("@"));
+                        string[] arrChapter = transfer.Tag.Split('@');
                         int chapterId = int.Parse(arrChapter[0]);
                         string chapterLink = arrChapter[1];
                         string fileName = arrChapter[2].Substring(0, arrChapter[2].LastIndexOf("."));
@@ -205,11 +203,11 @@ namespace RenvaVel
                     else if (transfer.StatusCode == 0)
                     {
                         // The connection failed. A cancelled request raises no event.
-                        DownloadError(transfer, i);
+                        DownloadError(transfer, 0);
                     }
                     else
                     {
-                        DownloadError(transfer, i);
+                        DownloadError(transfer, 0);
                     }
                     break;
 
@@ -217,22 +215,22 @@ namespace RenvaVel
                     MessageBox.Show("The request is waiting for external power to be connected.");
                     // A waiting request is not left to wait. DownloadError marks the chapter as
                     // needing download again and removes the request.
-                    DownloadError(transfer, i);
+                    DownloadError(transfer, 0);
                     break;
 
                 case TransferStatus.WaitingForExternalPowerDueToBatterySaverMode:
                     MessageBox.Show("The request is waiting for the device to be connected to external power because the user has enabled Battery Saver mode on this device");
-                    DownloadError(transfer, i);
+                    DownloadError(transfer, 0);
                     break;
 
                 case TransferStatus.WaitingForNonVoiceBlockingNetwork:
                     MessageBox.Show("This device does not have wifi or network connection.");
-                    DownloadError(transfer, i);
+                    DownloadError(transfer, 0);
                     break;
 
                 case TransferStatus.WaitingForWiFi:
                     MessageBox.Show("This device does not have wifi or  network connection.");
-                    DownloadError(transfer, i);
+                    DownloadError(transfer, 0);
                     break;
             }
 
@@ -242,7 +240,7 @@ namespace RenvaVel
         {
             try
             {
-                string[] arrChapter = transfer.Tag.Split(Convert.ToChar("@"));
+                string[] arrChapter = transfer.Tag.Split('@');
                 int chapterId = int.Parse(arrChapter[0]);
                 string chapterLink = arrChapter[1];
                 string fileName = arrChapter[2].Substring(0, arrChapter[2].LastIndexOf("."));
