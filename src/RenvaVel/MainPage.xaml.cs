@@ -32,11 +32,11 @@ namespace RenvaVel
             InitializeComponent();
             // The chapter ListBox binds to AllChapters on this shared view model.
             DataContext = App.ViewModel;
-            this.Loaded += new RoutedEventHandler(MangaInfoPage_Loaded);
+            this.Loaded += new RoutedEventHandler(MainPage_Loaded);
         }
 
         // Load data for the ViewModel Items
-        private void MangaInfoPage_Loaded(object sender, RoutedEventArgs e)
+        private void MainPage_Loaded(object sender, RoutedEventArgs e)
         {
             try
             {
