@@ -368,8 +368,7 @@ namespace RenvaVel
 
         /// <summary>
         /// Returns the text between the last "/" and the last "@". For example,
-        /// "shared/transfers/12@abc" gives "12@abc"? No: it gives "12" when the last "@" comes
-        /// right after it, as in "x/12@abc". The last "@" must come after the last "/".
+        /// "shared/transfers/12@abc" gives "12". The last "@" must come after the last "/".
         /// </summary>
         private string GetMangaNameFromRequestTag(string fileName)
         {
