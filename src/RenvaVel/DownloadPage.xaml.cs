@@ -508,8 +508,8 @@ namespace RenvaVel
             string strTag = chapter.ChapterId + "@" + manga.FolderName + "@" + strRelativeLink;
             // The download path is built from the tag, so WorkWithZipFile can find the zip again
             // from the tag alone, under shared/transfers/{tag}.
-            Uri requestUri = new Uri("shared/transfers/" + strTag, UriKind.RelativeOrAbsolute);
-            transferRequest.DownloadLocation = requestUri;
+            Uri downloadLocation = new Uri("shared/transfers/" + strTag, UriKind.RelativeOrAbsolute);
+            transferRequest.DownloadLocation = downloadLocation;
 
             transferRequest.Tag = strTag;
             transferRequest.TransferPreferences = TransferPreferences.AllowCellularAndBattery;
