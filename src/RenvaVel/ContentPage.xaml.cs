@@ -201,7 +201,7 @@ namespace RenvaVel
         /// </summary>
         private double initialAngle;
         private double initialScale;
-        private double radioScale;
+        private double ratioScale;
         private bool isPinching;
 
         private void OnTap(object sender, GestureEventArgs e)
