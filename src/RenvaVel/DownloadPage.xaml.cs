@@ -208,18 +208,11 @@ namespace RenvaVel
                             }
                         }
                     }
-                    else if (transfer.StatusCode == 0)
-                    {
-                        // The connection failed. It is handled like an error status.
-                        DownloadError(transfer);
-                        ((App)Application.Current).isAutoDownload = false;
-                        btnAction.IsEnabled = true;
-                    }
                     else
                     {
-                        // Remove the transfer request in order to make room in the
-                        // queue for more transfers, put the chapter back to "need to download"
-                        // and end an automatic download.
+                        // An error status, or 0 when the connection failed: remove the transfer
+                        // request in order to make room in the queue for more transfers, put the
+                        // chapter back to "need to download" and end an automatic download.
                         DownloadError(transfer);
                         ((App)Application.Current).isAutoDownload = false;
                         btnAction.IsEnabled = true;

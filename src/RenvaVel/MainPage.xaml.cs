@@ -200,13 +200,10 @@ namespace RenvaVel
                         RemoveTransferRequest(transfer.RequestId);
                         RemoveDownloadActionFromList(transfer.RequestId);
                     }
-                    else if (transfer.StatusCode == 0)
-                    {
-                        // The connection failed. A cancelled request raises no event.
-                        DownloadError(transfer, 0);
-                    }
                     else
                     {
+                        // An error status, or 0 when the connection failed. A cancelled request
+                        // raises no event.
                         DownloadError(transfer, 0);
                     }
                     break;
